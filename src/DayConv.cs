@@ -6,7 +6,7 @@ using NAudio.Lame;
 using NAudio.Wave;
 
 static class ApplicationConfiguration {
-    public static void Initialize() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.SetHighDpiMode(HighDpiMode.SystemAware); }
+    public static void Initialize() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); }
 }
 
 namespace DayConv {

@@ -2,6 +2,9 @@ using System.Text;
 
 namespace DayConv;
 
+/// <summary>Gives the 2048 user bytes of each sector of a data track.</summary>
+public interface ISectorSource { byte[] ReadSector(long lba); }
+
 public sealed class IsoFile { public string Path = ""; public long Lba; public long Size; }
 
 // Reads the data track's ISO 9660 file system. Uses the Joliet tree when present.

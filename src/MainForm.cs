@@ -59,7 +59,7 @@ public sealed class MainForm : Form
 		var loutput = new Label { Text = "Output folder:", Location = new Point(12, 128), AutoSize = true };
 		_output.SetBounds(130, 124, 480, 24); _browseOut.SetBounds(618, 123, 90, 26); _browseOut.Click += (_, _) =>
 		{
-			using var dlg = new FolderBrowserDialog { Description = "Where to put the converted files", UseDescriptionForTitle = true };
+			using var dlg = new FolderBrowserDialog { Description = "Where to put the converted files" };
 			if (dlg.ShowDialog(this) == DialogResult.OK) _output.Text = dlg.SelectedPath;
 		};
 		var lqual = new Label { Text = "Music quality:", Location = new Point(12, 162), AutoSize = true };

@@ -52,7 +52,9 @@ public static class Patch
 	public static List<PatchEntry> Load()
 	{
 		using var zs = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("patch.bin") ?? throw new InvalidDataException("The patch data is missing from the tool.");
-		using var ds = new ZLibStream(zs, CompressionMode.Decompress);
+		// A zlib stream: DeflateStream reads what follows its 2-byte header.
+		zs.Position = 2;
+		using var ds = new DeflateStream(zs, CompressionMode.Decompress);
 		using var mem = new MemoryStream();
 		ds.CopyTo(mem);
 		var r = new BinaryReader(new MemoryStream(mem.ToArray()));
