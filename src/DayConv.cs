@@ -1,6 +1,4 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
-using System.Text;
 using System.Windows.Forms;
 using NAudio.Lame;
 using NAudio.Wave;

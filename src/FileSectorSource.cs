@@ -1,5 +1,3 @@
-using System.Buffers;
-
 namespace DayConv;
 
 // Reader over a disc image: yields 2048-byte user sectors by seeking to LBA*size, plus 16 (mode 1) or 24 (mode 2) for raw 2352-byte sectors.

@@ -1,7 +1,5 @@
 namespace DayConv;
 
-using System.IO.Compression;
-
 /// <summary>Small window: pick the CD image (or the game's exe), convert, done.</summary>
 public sealed class MainForm : Form
 {

@@ -1,7 +1,5 @@
 namespace DayConv;
 
-using System.Security.Cryptography;
-
 /// <summary>A track of the game CD that holds CD music.</summary>
 public abstract class AudioTrack
 {
