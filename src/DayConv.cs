@@ -74,15 +74,15 @@ public sealed class Converter {
             ct.ThrowIfCancellationRequested();
             // An empty Source means the patch builds its file from nothing, so Apply gets an empty
             // array.
-            var src0 = Array.Empty<byte>();
+            var sourceData = Array.Empty<byte>();
             if (p.Source.Length > 0) {
                 // Patch sources may carry a "GAME/" prefix, but game file names are relative to
                 // that folder, so the first 5 characters are dropped.
                 var logical = p.Source.StartsWith("GAME/", StringComparison.OrdinalIgnoreCase) ? p.Source[5..] : p.Source;
                 if (!cdMap.TryGetValue(logical, out var real)) throw new FileNotFoundException($"Missing on the disc: {p.Source}");
-                src0 = src.ReadGameFile(real);
+                sourceData = src.ReadGameFile(real);
             }
-            var data = p.Apply(src0);
+            var data = p.Apply(sourceData);
             var dst = PathInside(gameDir, p.Target);
             Directory.CreateDirectory(Path.GetDirectoryName(dst)!);
             // Any existing file whose name differs only in case is removed, so a case-sensitive
